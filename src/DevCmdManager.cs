@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using TMPro;
@@ -97,6 +98,9 @@ namespace CalbeTo {
 		public static bool isConsoleEnabled => _instance == null ? false : _instance._debugContainer.activeSelf;
 
 		void Awake() {
+			_instance = this;
+			RegisterAttributedMethods();
+
 			_debugContainer.SetActive(false);
 
 			string[] fonts = Font.GetPathsToOSFonts();
@@ -126,7 +130,39 @@ namespace CalbeTo {
 				_historyIndex = _history.Count;
 			}
 
-			Destroy(gameObject);
+			DontDestroyOnLoad(gameObject);
+		}
+
+		/// <summary>
+		/// Registers every static method, public or not, marked [DevCommand],
+		/// [DevCmdTabCompleteProvider] or [DevCommandHotkey] in the assemblies that can carry them.
+		/// </summary>
+		private static void RegisterAttributedMethods() {
+			// Cleared so that a second start does not list a hotkey twice.
+			_registeredHotkeys.Clear();
+
+			Assembly ownAssembly = typeof(DevCommand).Assembly;
+			var methods = AppDomain.CurrentDomain.GetAssemblies()
+				.Where(a => a == ownAssembly || a.GetReferencedAssemblies().Any(r => r.Name == ownAssembly.GetName().Name))
+				.SelectMany(a => a.GetTypes())
+				.SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic));
+
+			foreach (MethodInfo method in methods) {
+				var cmd = method.GetCustomAttribute<DevCommand>();
+				if (cmd != null) {
+					_registeredCmds[cmd.cmd] = new CmdEntry(cmd.description, (Action<List<DevCmdParam>>)method.CreateDelegate(typeof(Action<List<DevCmdParam>>)));
+				}
+
+				var completer = method.GetCustomAttribute<DevCmdTabCompleteProvider>();
+				if (completer != null) {
+					_registeredCompleters[completer.cmd] = (TabCompleteDevCmd)method.CreateDelegate(typeof(TabCompleteDevCmd));
+				}
+
+				var hotkey = method.GetCustomAttribute<DevCommandHotkey>();
+				if (hotkey != null) {
+					_registeredHotkeys.Add(new CmdHotkeyEntry(hotkey.hotkey, hotkey.title, hotkey.description, (Action)method.CreateDelegate(typeof(Action))));
+				}
+			}
 		}
 
 
@@ -397,6 +433,8 @@ namespace CalbeTo {
 			_instance._historyIndex = _instance._history.Count;
 
 			_instance.SetInputText("");
+
+			ParseCmd(commandText);
 
 			EventSystem.current.SetSelectedGameObject(_instance._inputObj.gameObject);
 			_instance._inputObj.OnPointerClick(new PointerEventData(EventSystem.current));
