@@ -263,7 +263,7 @@ namespace CalbeTo {
                     _recorderResults.AppendFormat(CUSTOM_DATA_OUTPUT,
                                                   _recorders[i].Item1,
                                                   _recorders[i].Item2.isValid
-                                                      ? (_recorders[i].Item2.elapsedNanoseconds / 1048576.0).ToString("F2")
+                                                      ? (_recorders[i].Item2.elapsedNanoseconds / 1000000.0).ToString("F2")
                                                       : "<INVALID>");
                 }
             }

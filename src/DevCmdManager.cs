@@ -72,7 +72,7 @@ namespace CalbeTo {
 		/// </summary>
 		private int _tabCompleteIndex;
 
-		string _cachedInput;
+		string _cachedInput = "";
 
 		private delegate List<string> TabCompleteDevCmd(string inputString);
 		private static Dictionary<string, CmdEntry> _registeredCmds = new Dictionary<string, CmdEntry>();
