@@ -81,8 +81,7 @@ namespace CalbeTo {
         const string DEV_BUILD_MACRO       = "DEVELOPMENT_BUILD";
         const int    MILLISECONDS_IN_SECOND = 1000;
         /// <summary>
-        /// 1024 * 1024; the memory and recorder outputs divide by the same value written as a
-        /// literal.
+        /// 1024 * 1024; the memory output divides by it.
         /// </summary>
         const int    BYTES_IN_MEGABYTES = 1048576;
 
@@ -170,10 +169,10 @@ namespace CalbeTo {
                 currentFPS           = _frames        / _accumulatedTime;
                 // With no FixedUpdate in the window, _physicsFrames is 0 and the float division
                 // gives NaN or infinity rather than throwing.
-                currentFixedDuration = phyAccum / _physicsFrames * 1000F;
+                currentFixedDuration = phyAccum / _physicsFrames * MILLISECONDS_IN_SECOND;
                 // Per-frame CPU plus per-step physics, in ms. For example, 0.05 s over 30 frames
                 // plus 0.02 s over 10 steps gives 1.67 + 2.00 = 3.67 ms.
-                float displayedTime  = (cpuAccum / _frames + phyAccum / _physicsFrames) * 1000F;
+                float displayedTime  = (cpuAccum / _frames + phyAccum / _physicsFrames) * MILLISECONDS_IN_SECOND;
 
                 // Entries are stamped with cpuTime, which is realtimeSinceStartup, so the window
                 // keeps running while timeScale is 0.
@@ -201,8 +200,8 @@ namespace CalbeTo {
                                           displayedTime,
                                           _historyMean / _history.Count,
                                           currentFixedDuration,
-                                          gpuAccum / _frames * 1000F,
-                                          System.GC.GetTotalMemory(false) / 1048576.0);
+                                          gpuAccum / _frames * MILLISECONDS_IN_SECOND,
+                                          System.GC.GetTotalMemory(false) / (double)BYTES_IN_MEGABYTES);
 
                 // Reset the counters
                 _frames          = 0;
@@ -224,7 +223,7 @@ namespace CalbeTo {
                 foreach (var pair in _customTimes) {
                     // A name with no EndRecord in this window has timesRecorded 0 and shows NaN.
                     // The counters reset here so each window averages only its own samples.
-                    float customTime = pair.Value.accumulated / pair.Value.timesRecorded * 1000F;
+                    float customTime = pair.Value.accumulated / pair.Value.timesRecorded * MILLISECONDS_IN_SECOND;
                     pair.Value.accumulated  = 0;
                     pair.Value.timesRecorded = 0;
 
