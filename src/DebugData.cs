@@ -277,24 +277,24 @@ namespace CalbeTo {
         [System.Diagnostics.Conditional(EDITOR_MACRO)]
         [System.Diagnostics.Conditional(DEV_BUILD_MACRO)]
         public static void StartRecord(string name) {
-            if (!_customTimes.TryGetValue(name, out CustomTime tmp)) {
-                tmp                     = new CustomTime();
-                _customTimes[name] = tmp;
+            if (!_customTimes.TryGetValue(name, out CustomTime customTime)) {
+                customTime              = new CustomTime();
+                _customTimes[name] = customTime;
             }
 
             // Only the latest start is kept; nested or overlapping StartRecord calls for one name
             // overwrite each other.
-            tmp.startTime = Time.realtimeSinceStartup;
+            customTime.startTime = Time.realtimeSinceStartup;
         }
 
         [System.Diagnostics.Conditional(EDITOR_MACRO)]
         [System.Diagnostics.Conditional(DEV_BUILD_MACRO)]
         public static void EndRecord(string name) {
             // Throws KeyNotFoundException if StartRecord was never called for this name.
-            CustomTime tmp = _customTimes[name];
+            CustomTime customTime = _customTimes[name];
 
-            tmp.accumulated += Time.realtimeSinceStartup - tmp.startTime;
-            tmp.timesRecorded++;
+            customTime.accumulated += Time.realtimeSinceStartup - customTime.startTime;
+            customTime.timesRecorded++;
         }
 
         [System.Diagnostics.Conditional(EDITOR_MACRO)]
