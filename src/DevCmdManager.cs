@@ -206,9 +206,7 @@ namespace CalbeTo {
 				builder.Insert(0, str);
 			}
 
-			string debugString = builder.ToString();
-
-			_outputText.text = debugString;
+			_outputText.text = builder.ToString();
 		}
 
 		//---------------------------------------------------
@@ -607,7 +605,7 @@ Usage:
 				return;
 			}
 
-			System.IO.File.WriteAllText(System.IO.Path.Combine(dataPath), string.Join("\n", GetHistoryToSave()));
+			System.IO.File.WriteAllText(dataPath, string.Join("\n", GetHistoryToSave()));
 		}
 
 	}
